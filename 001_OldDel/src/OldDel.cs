@@ -157,11 +157,12 @@ namespace OldDel {
                         else if (spans >= minOfTicks)  stv += "" + (spans / minOfTicks) + "分前";
                         else                           stv += "" + (spans / secOfTicks) + "秒前";
                         print("" + fi.Name + " (" + stv + ") を削除します。");
+                        // The length is taken before Delete(), after which FileInfo can no longer read it.
+                        delsize += fi.Length;
                         if (!testmode) {
                             fi.Delete();
                         }
                         delcount++;
-                        delsize += fi.Length;
                     }
                 }
             }

@@ -162,12 +162,13 @@ namespace LowWatermark
                 {
                     // 現在の空きがWM[byte]未達であれば削除する
                     print("" + f.Name + "(" + sizeFold(f.Length) + ")を削除します。");
+                    // The length is taken before Delete(), after which FileInfo can no longer read it.
+                    free += f.Length;
+                    sum  += f.Length;
                     if (!test)
                     {
                         f.Delete();
                     }
-                    free += f.Length;
-                    sum  += f.Length;
                     num ++;
                 }
             }
