@@ -41,7 +41,7 @@ namespace OldDel {
             string[] units = { "Bytes", "KB", "MB", "GB", "TB" };
             int base_unit = 0;
             double ds = size;
-            for (base_unit = 0; base_unit < units.Length; base_unit++) {
+            for (base_unit = 0; base_unit < units.Length - 1; base_unit++) {
                 if (ds < kilo) break;
                 ds /= kilo;
             }

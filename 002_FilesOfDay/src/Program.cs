@@ -37,7 +37,7 @@ namespace FilesOfDay
             double s = size;
             // Divides by 1024 while the value is at least 1024, stopping at TB. For example,
             // 1,572,864 gives "1.50MB", and anything under 1024 prints as whole bytes.
-            for (i = 0; i < fold.Length && s >= kilo; i++)
+            for (i = 0; i < fold.Length - 1 && s >= kilo; i++)
                 s /= kilo;
             string st = String.Format((i == 0) ? "{0:N0}" : "{0:N2}", s)
                     + fold[i];

@@ -79,7 +79,7 @@ namespace LowWatermark
             int i = 0;
             double s = size;
 
-            for (i=0; i<unit.Length; i++)
+            for (i=0; i<unit.Length - 1; i++)
             {
                 // The loop stops once the value is under 1024 or the units run out. At "TB" i
                 // stays at 4, so the unit index never passes the array end.
