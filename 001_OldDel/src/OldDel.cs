@@ -73,7 +73,7 @@ namespace OldDel {
             bool testmode = false;
 
             // コマンドラインで指定されるパラメータ
-            List<DeletePattern> dp = new List<DeletePattern>();
+            List<DeletePattern> patterns = new List<DeletePattern>();
 
 
             int i = 0;
@@ -98,7 +98,7 @@ namespace OldDel {
                         testmode = true;
                     } else if (args[i].Equals("-f", StringComparison.CurrentCultureIgnoreCase)) {
                         // 削除対象パターンを取得する
-                        dp.Add(new DeletePattern(args[++i], deldays));
+                        patterns.Add(new DeletePattern(args[++i], deldays));
 
                     } else {
                         // The first argument that is not a flag ends the options. It is taken as
@@ -117,10 +117,10 @@ namespace OldDel {
 
                 // 削除パターンが指定されていなかった場合
                 // すべてのファイルを指定
-                if (dp.Count == 0) {
+                if (patterns.Count == 0) {
                     // The fallback pattern takes the last -d seen, so "-d 7 dir" deletes
                     // everything older than 7 days.
-                    dp.Add(new DeletePattern("*.*", deldays));
+                    patterns.Add(new DeletePattern("*.*", deldays));
                 }
             } catch (Exception) {
                 usage();
@@ -141,22 +141,22 @@ namespace OldDel {
             // （マッチしなかったらなにもしない）
             int delcount = 0;
             long delsize = 0;
-            foreach (DeletePattern d in dp) {
+            foreach (DeletePattern d in patterns) {
                 // Each pattern lists the files again. A file matching two patterns is deleted
                 // once, but in test mode it is reported and counted twice.
-                foreach (System.IO.FileInfo fi in di.GetFiles(d.s)) {
+                foreach (System.IO.FileInfo fi in di.GetFiles(d.pattern)) {
                     long spans = now - fi.LastWriteTime.Ticks;
                     // Integer division truncates, so age is counted in whole elapsed 24-hour
                     // spans. For example, a file modified 47 hours ago has days = 1 and is kept by
                     // -d 2; it qualifies from 48 hours on.
                     long days = spans / dayOfTicks;
-                    if (days >= d.d) {
-                        string stv = "";
-                        if (spans >= dayOfTicks)    stv += "" + days + "日前";
-                        else if (spans >= hourOfTicks) stv += "" + (spans / hourOfTicks) + "時間前";
-                        else if (spans >= minOfTicks)  stv += "" + (spans / minOfTicks) + "分前";
-                        else                           stv += "" + (spans / secOfTicks) + "秒前";
-                        print("" + fi.Name + " (" + stv + ") を削除します。");
+                    if (days >= d.days) {
+                        string age = "";
+                        if (spans >= dayOfTicks)    age += "" + days + "日前";
+                        else if (spans >= hourOfTicks) age += "" + (spans / hourOfTicks) + "時間前";
+                        else if (spans >= minOfTicks)  age += "" + (spans / minOfTicks) + "分前";
+                        else                           age += "" + (spans / secOfTicks) + "秒前";
+                        print("" + fi.Name + " (" + age + ") を削除します。");
                         // The length is taken before Delete(), after which FileInfo can no longer read it.
                         delsize += fi.Length;
                         if (!testmode) {
@@ -177,12 +177,12 @@ namespace OldDel {
             }
 
             // 削除対象がある場合/ない場合で表示を切り替える
-            DriveInfo d2 = new DriveInfo(path[0].ToString());
+            DriveInfo drive = new DriveInfo(path[0].ToString());
             if (delcount > 0) {
                 print("" + delcount + "個のファイル(" + sizeFold(delsize) + ")を削除し、"
-                    + sizeFold(d2.TotalSize) + "中" + sizeFold(d2.AvailableFreeSpace) + "空きました。");
+                    + sizeFold(drive.TotalSize) + "中" + sizeFold(drive.AvailableFreeSpace) + "空きました。");
             } else {
-                print("" + sizeFold(d2.TotalSize) + "中" + sizeFold(d2.AvailableFreeSpace) + "空いています。");
+                print("" + sizeFold(drive.TotalSize) + "中" + sizeFold(drive.AvailableFreeSpace) + "空いています。");
             }
         }
     }
@@ -195,14 +195,14 @@ namespace OldDel {
     /// <summary>
     /// 削除ファイルパターンと経過日数を保持するクラス
     /// </summary>
-    /// <param name="s">削除ファイルパターン</param>
-    /// <param name="d">経過日数</param>
+    /// <param name="pattern">削除ファイルパターン</param>
+    /// <param name="days">経過日数</param>
     public class DeletePattern {
-        public DeletePattern(string s, long d) {
-            this.s = s;
-            this.d = d;
+        public DeletePattern(string pattern, long days) {
+            this.pattern = pattern;
+            this.days = days;
         }
-        public string s;
-        public long d;
+        public string pattern;
+        public long days;
     }
 }
