@@ -27,7 +27,7 @@ namespace OldDel {
 
 
         private static long kilo = 1024;
-        private static long secOfTicks = 10000000;
+        private static long secOfTicks = TimeSpan.TicksPerSecond;
         private static long minOfTicks = secOfTicks * 60;
         private static long hourOfTicks = minOfTicks * 60;
         private static long dayOfTicks = hourOfTicks * 24;
@@ -112,7 +112,7 @@ namespace OldDel {
                     usage();
                     return;
                 }
-                path = System.IO.Path.GetFullPath(args[i]);
+                path = Path.GetFullPath(args[i]);
 
 
                 // 削除パターンが指定されていなかった場合
@@ -144,7 +144,7 @@ namespace OldDel {
             foreach (DeletePattern d in patterns) {
                 // Each pattern lists the files again. A file matching two patterns is deleted
                 // once, but in test mode it is reported and counted twice.
-                foreach (System.IO.FileInfo fi in di.GetFiles(d.pattern)) {
+                foreach (FileInfo fi in di.GetFiles(d.pattern)) {
                     long spans = now - fi.LastWriteTime.Ticks;
                     // Integer division truncates, so age is counted in whole elapsed 24-hour
                     // spans. For example, a file modified 47 hours ago has days = 1 and is kept by
