@@ -39,9 +39,8 @@ namespace FilesOfDay
             // 1,572,864 gives "1.50MB", and anything under 1024 prints as whole bytes.
             for (i = 0; i < fold.Length - 1 && s >= kilo; i++)
                 s /= kilo;
-            string st = String.Format((i == 0) ? "{0:N0}" : "{0:N2}", s)
+            return String.Format((i == 0) ? "{0:N0}" : "{0:N2}", s)
                     + fold[i];
-            return st;
         }
 
         static SortedDictionary<DateTime, SizeAndCount> sizes

@@ -88,10 +88,7 @@ namespace LowWatermark
             }
 
             // Plain bytes show no decimals, larger units show two, e.g. 1536 becomes "1.50KB".
-            String o = String.Format((i == 0) ? "{0:N0}" : "{0:N2}", s) + unit[i];
-
-
-            return o;
+            return String.Format((i == 0) ? "{0:N0}" : "{0:N2}", s) + unit[i];
         }
 
 
